@@ -26,6 +26,7 @@ namespace Tests
         private readonly string previousDirectory = Directory.GetCurrentDirectory();
         private readonly TextWriter previousOutput = Console.Out;
         private readonly StringWriter output = new StringWriter();
+        private readonly string site = Directory.CreateTempSubdirectory().FullName;
         private readonly ExportDataCustomRequestAddin addin;
         private HttpListener listener;
         private string received;
@@ -34,7 +35,6 @@ namespace Tests
         public AddinTests()
         {
             string source = Path.Combine(AppContext.BaseDirectory, "site");
-            string site = Directory.CreateTempSubdirectory().FullName;
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
                 string target = Path.Combine(site, Path.GetRelativePath(source, file));
@@ -55,6 +55,7 @@ namespace Tests
             }
             Console.SetOut(previousOutput);
             Directory.SetCurrentDirectory(previousDirectory);
+            Directory.Delete(site, true);
         }
 
         private object Call(string name, params object[] arguments)

@@ -145,8 +145,8 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
                 Logger.Log("Request: " + requestXML + ".");
             }
 
-            // A failure in the remote call is logged inside GetResponse* and returns null. It does
-            // not fail the task.
+            // A failure in the remote call is logged inside GetResponse* and thrown on, so it fails
+            // the task.
             string responseXML = GetResponse(requestXML);
 
             if (LogRequestAndResponse)
@@ -177,7 +177,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
                 {
                     if (setting.Contains("="))
                     {
-                        var keyValue = setting.Split(new[] { '=' });
+                        var keyValue = setting.Split(new[] { '=' }, 2);
                         string attributeName = keyValue[0];
                         string attributeValue = keyValue[1].Trim(new char[] { '"' });
 
@@ -220,8 +220,8 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
         }
 
         /// <summary>
-        /// Follows the first child at each level and returns the deepest one; that node receives
-        /// the data. For a template
+        /// Follows the first child at each level while it is an element and returns the deepest one;
+        /// that node receives the data. For a template
         /// &lt;Request&gt;&lt;Body&gt;&lt;Data/&gt;&lt;/Body&gt;&lt;/Request&gt; the data goes into
         /// &lt;Data&gt;. Only first children are followed, so later siblings are never targets.
         /// </summary>
@@ -229,7 +229,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
         {
             if (parent != null)
             {
-                if (parent.FirstChild != null)
+                if (parent.FirstChild is XmlElement)
                 {
                     return GetLastSubNode(parent.FirstChild);
                 }
@@ -253,14 +253,14 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
                 taskSucceded = false;
             }
 
-            // This check is separate from the job check. A failed job with no exception therefore
-            // also sends the "completed successfully" mail after the error mail.
+            // This check is separate from the job check. Only a task with neither a failed job nor
+            // an error sends the "completed successfully" mail.
             if (!string.IsNullOrEmpty(error))
             {
                 taskSucceded = false;
                 SendMail(error, MessageType.Error);
             }
-            else
+            else if (jobSucceded)
             {
                 SendMail("Scheduled task completed successfully");
             }
@@ -327,6 +327,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
             catch (Exception ex)
             {
                 Logger.Log(String.Format("Error occured when sending request to remote system: {0}", ex.Message));
+                throw;
             }
 
             if (LogRequestAndResponse)
@@ -367,6 +368,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
                 catch (Exception ex)
                 {
                     Logger.Log(String.Format("Error occured when executing endpoint {0}: {1}", endpoint.Id, ex.Message));
+                    throw;
                 }
 
                 if (LogRequestAndResponse)
@@ -376,7 +378,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
             }
             else
             {
-                Logger.Log("Endpoint with Id: " + endpointId + " does not exist");
+                throw new Exception("Endpoint with Id: " + endpointId + " does not exist");
             }
 
             return responseXML;

@@ -141,6 +141,9 @@ namespace Tests
             request.LoadXml(received);
             Assert.Equal("type=export mode=full", String.Join(" ", request.DocumentElement.Attributes.Cast<XmlAttribute>().Select(a => a.Name + "=" + a.Value)));
             Assert.Equal(new[] { "Orders", "OrderLines" }, request.SelectNodes("/Request/Body/Data/table").Cast<XmlElement>().Select(t => t.GetAttribute("tableName")));
+
+            listener.Stop();
+            Assert.Throws<TargetInvocationException>(() => Call("SendXml", Export("Orders")));
         }
 
         [Fact]
@@ -164,8 +167,10 @@ namespace Tests
             Assert.Equal("<Ping/>", received);
 
             addin.Endpoint = "3";
-            Assert.Null(Call("SendXml", xml));
-            Assert.Contains("Endpoint with Id: 3 does not exist", output.ToString());
+            Assert.Equal("Endpoint with Id: 3 does not exist", Assert.Throws<TargetInvocationException>(() => Call("SendXml", xml)).InnerException.Message);
+            listener.Stop();
+            addin.Endpoint = "2";
+            Assert.Throws<TargetInvocationException>(() => Call("SendXml", xml));
         }
 
         [Fact]
@@ -187,6 +192,7 @@ namespace Tests
             Call("ProcessTaskResult", arguments);
             Assert.False((bool)arguments[3]);
             Assert.Contains("Mail (Error): ActivityLog:" + Environment.NewLine + log, output.ToString());
+            Assert.DoesNotContain("completed successfully", output.ToString());
         }
 
         [Fact]

@@ -134,7 +134,8 @@ namespace Tests
             addin.RequestXML = "<Request type=\"old\"><Body><Data/></Body><Footer/></Request>";
             addin.ExportActivitySettings = "type=export mode=\"full\" flag";
 
-            Assert.Equal("<Answer/>", Call("SendXml", Export("Orders")));
+            string xml = Export("Orders");
+            Assert.Equal("<Answer/>", Call("SendXml", xml));
 
             Assert.Equal("secret", receivedKey);
             var request = new XmlDocument();
@@ -143,7 +144,7 @@ namespace Tests
             Assert.Equal(new[] { "Orders", "OrderLines" }, request.SelectNodes("/Request/Body/Data/table").Cast<XmlElement>().Select(t => t.GetAttribute("tableName")));
 
             listener.Stop();
-            Assert.Throws<TargetInvocationException>(() => Call("SendXml", Export("Orders")));
+            Assert.Throws<TargetInvocationException>(() => Call("SendXml", xml));
         }
 
         [Fact]

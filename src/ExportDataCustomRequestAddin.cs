@@ -203,10 +203,10 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ExportDataCustomRequest
             // When the export has <tables><table> elements, each table is copied in on its own and
             // the outer wrapper is dropped. Otherwise the whole exported document element is
             // copied in.
-            var tablesNode = dataDoc.SelectNodes("//tables/table");
-            if (tablesNode != null && tablesNode.Count > 0)
+            var tableNodes = dataDoc.SelectNodes("//tables/table");
+            if (tableNodes != null && tableNodes.Count > 0)
             {
-                foreach (XmlNode tableNode in tablesNode)
+                foreach (XmlNode tableNode in tableNodes)
                 {
                     lastSubNode.AppendChild(requestDoc.ImportNode(tableNode, true));
                 }
